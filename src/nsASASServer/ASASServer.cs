@@ -438,7 +438,7 @@ namespace nsASASServer
 
     public class TCPHelper
     {
-        public static bool PacketStringToUInt32(ref byte[] ReceiveBuffer, ref int iPacketPosition, int iPacketLength, out uint ulValue, uint ulDefault)
+        public static bool PacketStringToUInt32(ref byte[] ReceiveBuffer, ref int iPacketPosition, int iPacketLength, out uint ulValue, uint ulDefault = 0)
         {
             ulValue = ulDefault;
 
@@ -452,7 +452,7 @@ namespace nsASASServer
             return false;
         }
 
-        public static bool PacketStringToInt32(ref byte[] ReceiveBuffer, ref int iPacketPosition, int iPacketLength, out int iValue, int ulDefault)
+        public static bool PacketStringToInt32(ref byte[] ReceiveBuffer, ref int iPacketPosition, int iPacketLength, out int iValue, int ulDefault = 0)
         {
             iValue = ulDefault;
 
@@ -466,7 +466,7 @@ namespace nsASASServer
             return false;
         }
 
-        public static bool PacketStringToString(ref byte[] ReceiveBuffer, ref int iPacketPosition, int iPacketLength, out string sText, string sDefault)
+        public static bool PacketStringToString(ref byte[] ReceiveBuffer, ref int iPacketPosition, int iPacketLength, out string sText, string sDefault = "")
         {
             // ISO-8859-1 maps each byte to one char and back, so byte offsets and string lengths
             // match.
@@ -815,7 +815,7 @@ namespace nsASASServer
             }
         }
 
-        public void Debug(int iDirection, string sDescription, string sDestinationAddress, byte[] bBuffer, int iOffset, int iBufferLength, string sBuffer, bool bForceBinary)
+        public void Debug(int iDirection, string sDescription, string sDestinationAddress, byte[] bBuffer, int iOffset, int iBufferLength, string sBuffer, bool bForceBinary = false)
         {
             string sInString = "";
 
