@@ -1,0 +1,56 @@
+using System.ComponentModel;
+using System.Threading;
+using nsASASServer;
+using Xunit;
+
+namespace ASASServer.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void ConsoleStartRunsUntilStopped()
+        {
+            Host.Prepare("ClientServerPort=" + Host.FreePort() + "\nASASSetupServerPort=" + Host.FreePort() + "\nAlarmusServerAddress=localhost:" + Host.FreePort());
+            nsASASServer.ASASServer.RunHasStopped = false;
+            ASASServerService AppToRun = new ASASServerService();
+
+            AppToRun.Start();
+            Host.WaitForLog("All threads where started");
+            Assert.True(Host.HasLogged("We run as ClientType 'Simple JSon'"));
+            AppToRun.Stop();
+
+            Assert.True(Host.HasLogged("All threads have been stopped"));
+        }
+
+        [Fact]
+        public void NimbusClientTypeEndsRun()
+        {
+            Host.WriteIni("ClientType=0");
+            nsASASServer.ASASServer.RunHasStopped = false;
+            Thread RunThread = new Thread(nsASASServer.ASASServer.Run);
+
+            RunThread.Start();
+
+            Assert.True(RunThread.Join(Host.Timeout), "join");
+            Assert.True(nsASASServer.ASASServer.RunHasStopped, "stopped");
+            Assert.True(Host.HasLogged("ClientType Nimbus is not implemented"));
+        }
+    }
+
+    public class ServiceTests
+    {
+        [Fact]
+        public void InstallAndUninstallService()
+        {
+            string sName = "ASASServerTest" + System.Guid.NewGuid().ToString("N");
+
+            ServiceHelpStuff.InstallService(sName, "Test service", "", "");
+            Assert.True(ServiceHelpStuff.IsServiceInstalled(sName));
+            Assert.Throws<Win32Exception>(() => ServiceHelpStuff.InstallService(sName, "Test service", "", ""));
+
+            ServiceHelpStuff.UnInstallService(sName);
+            Assert.False(ServiceHelpStuff.IsServiceInstalled(sName));
+            Assert.Throws<Win32Exception>(() => ServiceHelpStuff.UnInstallService(sName));
+        }
+    }
+}
