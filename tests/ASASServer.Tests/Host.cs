@@ -261,3 +261,42 @@ namespace ASASServer.Tests
         }
     }
 }
+
+namespace ASASServer.Tests
+{
+    /// <summary>
+    /// Run with a test Alarmus, free client and setup ports, and a reconnect interval of 1 s.
+    /// </summary>
+    public class Session : IDisposable
+    {
+        public Alarmus Alarmus = new Alarmus();
+        public int iClientPort = Host.FreePort();
+        public int iSetupPort = Host.FreePort();
+        private Host Host;
+
+        public Session(string sGeneral = "")
+        {
+            Host = new Host(sGeneral + "\nAlarmusServerAddress=" + Alarmus.Address + "\nClientServerPort=" + iClientPort +
+                "\nASASSetupServerPort=" + iSetupPort + "\nAlarmusReconnectInterval=1");
+        }
+
+        /// <summary>
+        /// Negotiates the link, opens the client server and connects a client to it.
+        /// </summary>
+        public Client StartClient()
+        {
+            Alarmus.Negotiate();
+            Alarmus.Send(0x6101, "1");
+            Client client = new Client(iClientPort);
+            Assert.Equal("1", Alarmus.Expect(0x7300)[0]);
+            Assert.Contains("\"Command\":\"RequestAllAlarmObjects\"", client.Read());
+            return client;
+        }
+
+        public void Dispose()
+        {
+            Host.Dispose();
+            Alarmus.Dispose();
+        }
+    }
+}
