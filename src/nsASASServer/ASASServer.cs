@@ -803,7 +803,7 @@ namespace nsASASServer
 
                 // And send to the listening setup clients ...
 
-                if (ASASServer.ASASSetupConnection != null)
+                if (ASASServer.ASASSetupConnection != null && ASASServer.ASASSetupConnection.SocketServerThread != null)
                 {
                     // Locks the connection to keep sends from SysLog and Debug from mixing. The
                     // lock on this is taken first, and Debug takes them in the same order.
@@ -941,7 +941,7 @@ namespace nsASASServer
 
                     // And send to the listening setup clients ...
 
-                    if (ASASServer.ASASSetupConnection != null)
+                    if (ASASServer.ASASSetupConnection != null && ASASServer.ASASSetupConnection.SocketServerThread != null)
                     {
                         lock (ASASServer.ASASSetupConnection)
                         {

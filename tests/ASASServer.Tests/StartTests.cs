@@ -23,6 +23,15 @@ namespace ASASServer.Tests
         }
 
         [Fact]
+        public void RunWithoutSetupPortStartsAndStops()
+        {
+            using (new Host("AlarmusServerAddress=localhost:" + Host.FreePort()))
+            {
+                Host.WaitForLog("ASAS_Setup - not used (illegal portnumber)");
+            }
+        }
+
+        [Fact]
         public void NimbusClientTypeEndsRun()
         {
             Host.WriteIni("ClientType=0");
