@@ -152,10 +152,6 @@ static int profile(const char *text, const char *app, const char *key, WCHAR *bu
             }
         }
     }
-    if (app && key) {
-        buf[pos] = 0;
-        return pos;
-    }
     if (!fits) {
         if (size >= 2)
             buf[size - 2] = 0;

@@ -150,7 +150,7 @@ namespace ASASServer.Tests
             Stream.Write(bPayload, 0, bPayload.Length);
         }
 
-        public static byte[] ReadBytes(NetworkStream stream, int iCount)
+        private static byte[] ReadBytes(NetworkStream stream, int iCount)
         {
             byte[] bBuffer = new byte[iCount];
             for (int iRead = 0; iRead < iCount; )
@@ -205,7 +205,8 @@ namespace ASASServer.Tests
     }
 
     /// <summary>
-    /// Plays the local alarm source: Simple JSon messages, each ended by byte 0x0C.
+    /// Plays the local alarm source: Simple JSon messages, each ended by byte 0x0C. Its connection,
+    /// made once the port opens, also serves as a setup client.
     /// </summary>
     public class Client : IDisposable
     {
@@ -260,10 +261,7 @@ namespace ASASServer.Tests
             Connection.Close();
         }
     }
-}
 
-namespace ASASServer.Tests
-{
     /// <summary>
     /// Run with a test Alarmus, free client and setup ports, and a reconnect interval of 1 s.
     /// </summary>

@@ -13,16 +13,14 @@ namespace ASASServer.Tests
         public void SetupClientGetsTheStoredAndTheNewLines()
         {
             using (Session session = new Session())
+            using (Client setup = new Client(session.iSetupPort))
             {
-                TcpClient setup = new TcpClient();
-                Host.WaitFor(() => { try { setup.Connect("localhost", session.iSetupPort); return true; } catch (SocketException) { return false; } }, "the setup port");
-                NetworkStream stream = setup.GetStream();
-                stream.ReadTimeout = Host.Timeout;
+                NetworkStream stream = setup.Stream;
                 StringBuilder sbReceived = new StringBuilder();
                 Func<string, string> ReadUntil = sText =>
                 {
-                    while (!sbReceived.ToString().Contains(sText))
-                        sbReceived.Append((char)stream.ReadByte());
+                    for (int iByte; !sbReceived.ToString().Contains(sText); sbReceived.Append((char)iByte))
+                        Assert.True((iByte = stream.ReadByte()) >= 0, "The setup connection closed");
                     return sbReceived.ToString();
                 };
 
@@ -31,7 +29,6 @@ namespace ASASServer.Tests
 
                 nsASASServer.ASASServer.SysLog.SysLog("A live line");
                 Assert.Contains("SYSLOG_ADD\t" + DateTime.Now.ToString("yyyy-MM-dd"), ReadUntil("\tA live line\r\n"));
-                setup.Close();
             }
         }
 
