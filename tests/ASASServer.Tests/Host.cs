@@ -15,8 +15,7 @@ namespace ASASServer.Tests
 {
     /// <summary>
     /// Writes ASASServer.ini beside the exe under test and runs ASASServer.Run on a thread, as
-    /// ASASServerService.Start does. The INI's DataPath stays the same in every test, since
-    /// SysLogAndDebug reads its paths once.
+    /// ASASServerService.Start does.
     /// </summary>
     public class Host : IDisposable
     {
@@ -42,17 +41,16 @@ namespace ASASServer.Tests
         }
 
         /// <summary>
-        /// Writes the INI file and creates the log folders, as Main does before it starts Run.
+        /// Writes the INI file and creates the log folders, as Main does before it starts Run, and
+        /// a new SysLog with an empty log.
         /// </summary>
         public static void Prepare(string sGeneral)
         {
             WriteIni(sGeneral);
             foreach (string sPath in new[] { PrivateProfile.SysLogFilesPath(), PrivateProfile.AlarmLogFilesPath(), PrivateProfile.DebugFilesPath() })
                 Directory.CreateDirectory(sPath);
-            lock (nsASASServer.ASASServer.SysLog)
-            {
-                nsASASServer.ASASServer.SysLog.sSysLogLines.Clear();
-            }
+            // SysLogAndDebug reads its paths once, so Run's SysLog is made anew from this INI.
+            nsASASServer.ASASServer.SysLog = new SysLogAndDebug();
             nsASASServer.ASASServer.ClientConnection = null;
         }
 

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Threading;
+using System.Threading.Tasks;
 using nsASASServer;
 using Xunit;
 
@@ -17,7 +18,7 @@ namespace ASASServer.Tests
             AppToRun.Start();
             Host.WaitForLog("All threads where started");
             Assert.True(Host.HasLogged("We run as ClientType 'Simple JSon'"));
-            AppToRun.Stop();
+            Assert.True(Task.Run(() => AppToRun.Stop()).Wait(Host.Timeout), "Stop did not return");
 
             Assert.True(Host.HasLogged("All threads have been stopped"));
         }
