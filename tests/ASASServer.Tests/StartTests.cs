@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Threading;
-using System.Threading.Tasks;
 using nsASASServer;
 using Xunit;
 
@@ -18,7 +17,9 @@ namespace ASASServer.Tests
             AppToRun.Start();
             Host.WaitForLog("All threads where started");
             Assert.True(Host.HasLogged("We run as ClientType 'Simple JSon'"));
-            Assert.True(Task.Run(() => AppToRun.Stop()).Wait(Host.Timeout), "Stop did not return");
+            Thread StopThread = new Thread(AppToRun.Stop) { IsBackground = true };
+            StopThread.Start();
+            Assert.True(StopThread.Join(Host.Timeout), "Stop did not return");
 
             Assert.True(Host.HasLogged("All threads have been stopped"));
         }
