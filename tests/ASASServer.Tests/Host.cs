@@ -42,7 +42,7 @@ namespace ASASServer.Tests
 
         /// <summary>
         /// Writes the INI file and creates the log folders, as Main does before it starts Run, and
-        /// a new SysLog with an empty log.
+        /// sets Run's statics as a new process has them, with a new SysLog and an empty log.
         /// </summary>
         public static void Prepare(string sGeneral)
         {
@@ -52,6 +52,7 @@ namespace ASASServer.Tests
             // SysLogAndDebug reads its paths once, so Run's SysLog is made anew from this INI.
             nsASASServer.ASASServer.SysLog = new SysLogAndDebug();
             nsASASServer.ASASServer.ClientConnection = null;
+            nsASASServer.ASASServer.RunHasStopped = false;
         }
 
         public Host(string sGeneral)

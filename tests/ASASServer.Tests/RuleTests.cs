@@ -63,7 +63,6 @@ namespace ASASServer.Tests
             Assert.Equal("Valves", thread.TranslateArea("VALVE3"));
             Assert.Equal("Other", thread.TranslateArea("FAN1"));
 
-            Host.WriteIni("");
             System.IO.File.WriteAllText(Host.sIniFile, System.IO.File.ReadAllText(Host.sIniFile).Replace("*=Other", ""));
             Assert.Equal("", thread.TranslateArea("FAN1"));
         }

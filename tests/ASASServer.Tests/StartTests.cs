@@ -11,7 +11,6 @@ namespace ASASServer.Tests
         public void ConsoleStartRunsUntilStopped()
         {
             Host.Prepare("ClientServerPort=" + Host.FreePort() + "\nASASSetupServerPort=" + Host.FreePort() + "\nAlarmusServerAddress=localhost:" + Host.FreePort());
-            nsASASServer.ASASServer.RunHasStopped = false;
             ASASServerService AppToRun = new ASASServerService();
 
             AppToRun.Start();
@@ -36,8 +35,7 @@ namespace ASASServer.Tests
         [Fact]
         public void NimbusClientTypeEndsRun()
         {
-            Host.WriteIni("ClientType=0");
-            nsASASServer.ASASServer.RunHasStopped = false;
+            Host.Prepare("ClientType=0");
             Thread RunThread = new Thread(nsASASServer.ASASServer.Run);
 
             RunThread.Start();
