@@ -11,24 +11,25 @@ namespace ASAS_JSon_Simple_Messages
 	{
 		public static string CreateISO8601UTCTimeStamp(DateTime dtTimeStamp)
 		{
-			return string.Format("{0:yyyy-MM-dd}T{0:HH:mm:ss.fff}Z", dtTimeStamp.ToUniversalTime());
+			return string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd}T{0:HH:mm:ss.fff}Z", dtTimeStamp.ToUniversalTime());
 		}
 		public static DateTime UnpackISO8601UTCTimeStamp(ref string sDateTime)
 		{
 			try
 			{
-				return DateTime.ParseExact(sDateTime.ToUpper(), "yyyy-MM-dd\\THH:mm:ss.fff\\Z", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
+				return DateTime.ParseExact(sDateTime.ToUpper(), "yyyy-MM-dd\\THH:mm:ss.fffK", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
 			}
 			catch
 			{
 				// some things don't allow milliseconds
 				try
 				{
-					return DateTime.ParseExact(sDateTime.ToUpper(), "yyyy-MM-dd\\THH:mm:ss\\Z", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
+					return DateTime.ParseExact(sDateTime.ToUpper(), "yyyy-MM-dd\\THH:mm:ssK", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
 				}
 				catch
 				{
-					return DateTime.Now;
+					// Neither form: the caller gets the parse error, not a made-up time
+					throw;
 				}
 			}
 		}

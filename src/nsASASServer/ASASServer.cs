@@ -734,7 +734,7 @@ namespace nsASASServer
 
             // The file is chosen by the current date, not by dtTimeStamp, so an alarm is logged in
             // the file of the day it was recorded.
-            string sAlarmLogFileName = this.sAlarmLogFilePath + "\\AlarmLog_" + string.Format("{0:yyyyMMdd}", DateTime.Now) + ".Log";
+            string sAlarmLogFileName = this.sAlarmLogFilePath + "\\AlarmLog_" + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:yyyyMMdd}", DateTime.Now) + ".Log";
 
             lock (this)
             {
@@ -754,7 +754,7 @@ namespace nsASASServer
         {
             string sTimePlusText = string.Format("{0:HH:mm:ss}", DateTime.Now) + " " + string.Format(sFormat, pArg);
 
-            string sSysLogFileName = this.sSysLogFilePath + "\\SysLog_" + string.Format("{0:yyyyMMdd}", DateTime.Now) + ".Log";
+            string sSysLogFileName = this.sSysLogFilePath + "\\SysLog_" + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:yyyyMMdd}", DateTime.Now) + ".Log";
 
             // Line breaks, tabs and DEL become '?' so each entry stays on one tab-separated line
             // in the file.
@@ -918,7 +918,7 @@ namespace nsASASServer
                         {
                             if (ASASServer.swDebugFile == null)
                             {
-                                string sDebugFileName = sDebugFilePath + "\\Debug_" + string.Format("{0:yyyyMMdd}", DateTime.Now) + ".Log";
+                                string sDebugFileName = sDebugFilePath + "\\Debug_" + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:yyyyMMdd}", DateTime.Now) + ".Log";
                                 ASASServer.swDebugFile = File.AppendText(sDebugFileName);
                             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using ASAS_JSon_Simple_Messages;
@@ -65,6 +66,8 @@ namespace ASASServer.Tests
                 Assert.Equal(new[] { "0", "0", "PUMP7", "", "Pump 7", "Stopped", "Pump station", "2" }, saFields.Take(8));
                 Assert.Equal(uiActive.ToString(), saFields[12]);
                 Assert.Equal("", saFields[14]);
+                client.Send(Json("{'MsgType':'AlarmEvent','EventType':'Activate','Tag':'PUMP7','Priority':5,'TimeStamp':'2026-01-02T04:04:05.000+01:00'}"));
+                Assert.Equal(uiActive.ToString(), session.Alarmus.Expect(0x7280)[12]);
 
                 string sAlarmLog = Path.Combine(Host.sDataPath, "AlarmLogFiles", "AlarmLog_" + DateTime.Now.ToString("yyyyMMdd") + ".Log");
                 Host.WaitFor(() => File.Exists(sAlarmLog) && File.ReadAllText(sAlarmLog).Contains("0\tPUMP7\t"), "the AlarmLog line");
@@ -99,6 +102,7 @@ namespace ASASServer.Tests
                 client.Send(Json("{'MsgType':'AlarmEvent','EventType':'Explode','Tag':'PUMP7','Priority':5}"));
                 client.Send(Json("{'MsgType':'AlarmEvent','EventType':'Activate','Tag':'PUMP8','Priority':7}"));
                 client.Send(Json("{'MsgType':'AlarmObject','Status':'Broken','Tag':'PUMP9','Priority':5}"));
+                client.Send(Json("{'MsgType':'AlarmEvent','EventType':'Activate','Tag':'PUMP6','Priority':5,'TimeStamp':'yesterday'}"));
                 client.Send(Json("{'MsgType':'Unheard'}"));
                 client.Send("this is no JSON");
                 client.Send(Json("{'MsgType':'EchoTest'}"));
@@ -109,6 +113,8 @@ namespace ASASServer.Tests
                 Assert.True(Host.HasLogged("Invalid AlarmObject Status: Broken"));
                 Assert.True(Host.HasLogged("JSon messagetype was unknown: Unheard"));
                 Assert.True(Host.HasLogged("JSon header was bad: this is no JSON"));
+                Assert.True(Host.HasLogged(Json("'yesterday'}, err: System.FormatException")));
+                Assert.False(Host.HasLogged("Sent alarm to Alarmus (PUMP6)"));
             }
         }
 
@@ -128,12 +134,27 @@ namespace ASASServer.Tests
         [Fact]
         public void OperatorCommandsReachTheClient()
         {
+            // The command's TimeStamp keeps the ISO 8601 form under a culture with another calendar.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                OperatorCommands();
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
+        }
+
+        private static void OperatorCommands()
+        {
             using (Session session = new Session())
             using (Client client = session.StartClient())
             {
                 session.Alarmus.Send(0x6112, "1767322800", "0", "PUMP7", "operator", "WS1");
                 AlarmCommand command = nsASASServer.ASASServer.JSonSerializer.Deserialize<AlarmCommand>(client.Read());
                 Assert.Equal(new[] { "Acknowledge", "PUMP7", "operator" }, new[] { command.Command, command.Tag, command.UserName });
+                Assert.StartsWith(DateTime.UtcNow.Year + "-", command.TimeStamp);
 
                 session.Alarmus.Send(0x6111, "1767322800", "0", "VALVE2", "", "WS1", "1767326400");
                 command = nsASASServer.ASASServer.JSonSerializer.Deserialize<AlarmCommand>(client.Read());
