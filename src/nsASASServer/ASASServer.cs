@@ -98,8 +98,6 @@ namespace nsASASServer
             // no matching entry throws here.
             ASASServer.SysLog.SysLog("We run as ClientType '{0}'", nsASASServer_Client.TcpSocketServerThread.ProtocolType[iClientType]);
 
-            IsRunning = true;
-
             ASASServer.SysLog.SysLog("All threads where started");
 
             // The main loop ticks every CleanupLoopInterval ms and gives each connection and the
@@ -1004,7 +1002,9 @@ namespace nsASASServer
         public void Start()
         {
             // Run loops until IsRunning is false, so it gets its own thread and OnStart can return
-            // to the service manager.
+            // to the service manager. IsRunning is set before Run starts, so a Stop() that comes
+            // while Run is still starting is not overwritten.
+            ASASServer.IsRunning = true;
             RunThread = new Thread(ASASServer.Run);
             RunThread.Start();
         }

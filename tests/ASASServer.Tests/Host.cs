@@ -58,6 +58,7 @@ namespace ASASServer.Tests
         public Host(string sGeneral)
         {
             Prepare(sGeneral);
+            nsASASServer.ASASServer.IsRunning = true;
             RunThread = new Thread(nsASASServer.ASASServer.Run);
             RunThread.Start();
         }

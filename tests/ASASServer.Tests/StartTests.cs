@@ -10,7 +10,8 @@ namespace ASASServer.Tests
         [Fact]
         public void ConsoleStartRunsUntilStopped()
         {
-            Host.Prepare("ClientServerPort=" + Host.FreePort() + "\nASASSetupServerPort=" + Host.FreePort() + "\nAlarmusServerAddress=localhost:" + Host.FreePort());
+            string sGeneral = "ClientServerPort=" + Host.FreePort() + "\nASASSetupServerPort=" + Host.FreePort() + "\nAlarmusServerAddress=localhost:" + Host.FreePort();
+            Host.Prepare(sGeneral);
             ASASServerService AppToRun = new ASASServerService();
 
             AppToRun.Start();
@@ -21,6 +22,13 @@ namespace ASASServer.Tests
             Assert.True(StopThread.Join(Host.Timeout), "Stop did not return");
 
             Assert.True(Host.HasLogged("All threads have been stopped"));
+
+            // A Stop that comes while Run is still starting ends it too.
+            Host.Prepare(sGeneral);
+            AppToRun.Start();
+            StopThread = new Thread(AppToRun.Stop) { IsBackground = true };
+            StopThread.Start();
+            Assert.True(StopThread.Join(Host.Timeout), "Stop during the start did not return");
         }
 
         [Fact]
