@@ -767,7 +767,10 @@ namespace nsASASServer_Alarmus
                     } // End of (NetworkStream != null)
                     
                 }
-                catch {}
+                catch (Exception ex)
+                {
+                    ASASServer.SysLog.SysLog("Alarmus Server {0} connection has failed, error: {1}", sClientIP, ex.Message);
+                }
 
                 // If we are here, the connection is lost, close all and go back to reconnecting
                 SocketClient.CloseAndDeleteStreamAndSocket(ref networkStream, ref tcpClient);

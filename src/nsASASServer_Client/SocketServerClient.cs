@@ -84,7 +84,10 @@ namespace nsASASServer_Client
 						SocketServerThread.ClientAckEchoTimer -= iElapsedMillisecs;
 						if(SocketServerThread.ClientAckEchoTimer <= 0)
 						{
-							nsASASServer.TCPHelper.CloseAndDeleteStreamAndSocket(ref SocketServerThread.networkStream, ref SocketServerThread.tcpClient);
+							lock(SocketServerThread)
+							{
+								nsASASServer.TCPHelper.CloseAndDeleteStreamAndSocket(ref SocketServerThread.networkStream, ref SocketServerThread.tcpClient);
+							}
 							nsASASServer.ASASServer.SysLog.SysLog(SocketServerThread.SocketServer.Description + " - Did not receive EchoAck in time");
 							SocketServerThread.ClientAckEchoTimer = 0;
 						}
@@ -290,7 +293,7 @@ namespace nsASASServer_Client
 										switch(nsASASServer.ASASServer.iClientType)
 										{
 											case (int)nsASASServer.enumProtocolType.Nimbus:
-												string newPacket = Encoding.UTF8.GetString(inBuffer, 0, j);
+												string newPacket = encoding.GetString(inBuffer, 0, j);
 												newPacket = newPacket.Replace("\0", "");
 												newPacket = newPacket.Replace("\r", "");
 												newPacket = newPacket.Replace("\t", "");
@@ -355,6 +358,7 @@ namespace nsASASServer_Client
 				if(jsonMsgHeader.MsgType == null)
 				{
 					nsASASServer.ASASServer.SysLog.SysLog("JSon header was bad: {0}", sJSon);
+					return;
 				}
 				switch(jsonMsgHeader.MsgType.ToLower())
 				{
