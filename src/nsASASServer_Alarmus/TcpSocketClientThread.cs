@@ -608,15 +608,15 @@ namespace nsASASServer_Alarmus
 
                         while (SocketClient.ThreadShouldRun == true)
                         {
-                            int hm = 0;
+                            int iBytesRead = 0;
 
                             try
                             {
                                 // Reads append after any partial packet already held. The free
                                 // space shrinks as inBufferLength grows.
-                                hm = networkStream.Read(inBuffer, inBufferLength, MAXPACKETSIZE - inBufferLength);
+                                iBytesRead = networkStream.Read(inBuffer, inBufferLength, MAXPACKETSIZE - inBufferLength);
                                 // A zero-byte read means the server closed the connection.
-                                if (hm <= 0)
+                                if (iBytesRead <= 0)
                                 {
                                     ASASServer.SysLog.SysLog("Alarmus Server {0} forced a disconnect", sClientIP);
                                     break;
@@ -629,7 +629,7 @@ namespace nsASASServer_Alarmus
                             }
 
                             TimeoutTimer = 0;
-                            inBufferLength += hm;
+                            inBufferLength += iBytesRead;
 
                             // Do we have answer to anything yet? Packet length must be at least 8 bytes (says only the header exists)
                             while (inBufferLength >= 8)
