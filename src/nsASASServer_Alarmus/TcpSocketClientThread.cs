@@ -387,9 +387,9 @@ namespace nsASASServer_Alarmus
                 // timestamp must still fill both positions.
                 if (alarmObject.InactiveTimeStamp != null)
                 {
-                    DateTime _inactiveTime = ISO8601.UnpackISO8601UTCTimeStamp(ref alarmObject.InactiveTimeStamp);
-                    TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, TCPHelper.GetCstyleTimeFormat(_inactiveTime));
-                    TCPHelper.Int32toStringPacket(ref outPacket, ref outPacketLength, _inactiveTime.Millisecond);
+                    DateTime dtInactiveTime = ISO8601.UnpackISO8601UTCTimeStamp(ref alarmObject.InactiveTimeStamp);
+                    TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, TCPHelper.GetCstyleTimeFormat(dtInactiveTime));
+                    TCPHelper.Int32toStringPacket(ref outPacket, ref outPacketLength, dtInactiveTime.Millisecond);
                 }
                 else
                 {
@@ -400,9 +400,9 @@ namespace nsASASServer_Alarmus
 
             if (alarmObject.ActiveTimeStamp != null)
             {
-                DateTime _activeTime = ISO8601.UnpackISO8601UTCTimeStamp(ref alarmObject.ActiveTimeStamp);
-                TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, TCPHelper.GetCstyleTimeFormat(_activeTime));
-                TCPHelper.Int32toStringPacket(ref outPacket, ref outPacketLength, _activeTime.Millisecond);
+                DateTime dtActiveTime = ISO8601.UnpackISO8601UTCTimeStamp(ref alarmObject.ActiveTimeStamp);
+                TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, TCPHelper.GetCstyleTimeFormat(dtActiveTime));
+                TCPHelper.Int32toStringPacket(ref outPacket, ref outPacketLength, dtActiveTime.Millisecond);
             }
             else
             {
@@ -420,9 +420,9 @@ namespace nsASASServer_Alarmus
             {
                 if (alarmObject.AckedTimeStamp != null)
                 {
-                    DateTime iAckedTime = ISO8601.UnpackISO8601UTCTimeStamp(ref alarmObject.AckedTimeStamp);
-                    TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, TCPHelper.GetCstyleTimeFormat(iAckedTime));
-                    TCPHelper.Int32toStringPacket(ref outPacket, ref outPacketLength, iAckedTime.Millisecond);
+                    DateTime dtAckedTime = ISO8601.UnpackISO8601UTCTimeStamp(ref alarmObject.AckedTimeStamp);
+                    TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, TCPHelper.GetCstyleTimeFormat(dtAckedTime));
+                    TCPHelper.Int32toStringPacket(ref outPacket, ref outPacketLength, dtAckedTime.Millisecond);
                 }
                 else
                 {
@@ -433,9 +433,9 @@ namespace nsASASServer_Alarmus
 
             if (alarmObject.DisabledTimeStamp != null)
             {
-                DateTime iDisabledTime = ISO8601.UnpackISO8601UTCTimeStamp(ref alarmObject.DisabledTimeStamp);
-                TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, TCPHelper.GetCstyleTimeFormat(iDisabledTime));
-                TCPHelper.Int32toStringPacket(ref outPacket, ref outPacketLength, iDisabledTime.Millisecond);
+                DateTime dtDisabledTime = ISO8601.UnpackISO8601UTCTimeStamp(ref alarmObject.DisabledTimeStamp);
+                TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, TCPHelper.GetCstyleTimeFormat(dtDisabledTime));
+                TCPHelper.Int32toStringPacket(ref outPacket, ref outPacketLength, dtDisabledTime.Millisecond);
             }
             else
             {
@@ -446,8 +446,8 @@ namespace nsASASServer_Alarmus
             // The disable expiry has only a seconds field, with no millisecond field after it.
             if (alarmObject.DisabledExpireTime != null)
             {
-                DateTime iDisabledExpireTime = ISO8601.UnpackISO8601UTCTimeStamp(ref alarmObject.DisabledExpireTime);
-                TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, TCPHelper.GetCstyleTimeFormat(iDisabledExpireTime));
+                DateTime dtDisabledExpireTime = ISO8601.UnpackISO8601UTCTimeStamp(ref alarmObject.DisabledExpireTime);
+                TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, TCPHelper.GetCstyleTimeFormat(dtDisabledExpireTime));
             }
             else
             {
