@@ -123,7 +123,7 @@ namespace nsASASServer_Alarmus
                         // Keepalives are sent often, so they are kept out of the debug log.
                         if (iPacketType != PACKETTYPE_KEEPALIVE)
                         {
-                            ASASServer.SysLog.Debug(2, SocketClient.Description, sClientIP, null, 0, 0, 
+                            ASASServer.SysLog.Debug(SysLogAndDebug.Direction_ASASServer2AlarmusServer, SocketClient.Description, sClientIP, null, 0, 0, 
                                 "PacketType: " + string.Format("0x{0:x4}", iPacketType) + " (" + iPacketLength + " bytes)");
                         }
 
@@ -376,7 +376,7 @@ namespace nsASASServer_Alarmus
 
             // While in the alarm source semantics there is no such thing as "Inactivate Time" for these states,
             // we clear it, since it would otherwise show wrongly in Alarmus
-            if ((iStatus == 1) || (iStatus == 2))
+            if ((iStatus == TcpSocketClient.ALARM_STATUS_ACTIVE_UNACKED) || (iStatus == TcpSocketClient.ALARM_STATUS_ACTIVE_ACKED))
             {
                 TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, 0);
                 TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, 0);
@@ -410,8 +410,8 @@ namespace nsASASServer_Alarmus
                 TCPHelper.StringtoStringPacket(ref outPacket, ref outPacketLength, null);
             }
 
-            // Status 1 and 3 zero the acked time in the same way.
-            if ((iStatus == 1) || (iStatus == 3))
+            // Active unacked and inactive unacked zero the acked time in the same way.
+            if ((iStatus == TcpSocketClient.ALARM_STATUS_ACTIVE_UNACKED) || (iStatus == TcpSocketClient.ALARM_STATUS_INACTIVE_UNACKED))
             {
                 TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, 0);
                 TCPHelper.UInt32toStringPacket(ref outPacket, ref outPacketLength, 0);
@@ -838,7 +838,7 @@ namespace nsASASServer_Alarmus
 
             if (iPacketType != PACKETTYPE_KEEPALIVE)
             {
-                ASASServer.SysLog.Debug(3, SocketClient.Description, sClientIP, null, 0, 0,
+                ASASServer.SysLog.Debug(SysLogAndDebug.Direction_AlarmusServer2ASASServer, SocketClient.Description, sClientIP, null, 0, 0,
                     "PacketType: " + string.Format("0x{0:x4}", iPacketType) + " (" + iPacketLength + " bytes)");
             }
 
@@ -897,10 +897,10 @@ namespace nsASASServer_Alarmus
                             // Client type 0 forwards nothing but counts as success. No other
                             // client type sets bSuccesToSend, so such commands end with it still
                             // false.
-                            case 0:
+                            case ASASServer.CLIENT_TYPE_NIMBUS:
                                 bSuccesToSend = true;
                                 break;
-                            case 1:
+                            case ASASServer.CLIENT_TYPE_JSON_SIMPLE:
                                 {
                                     ASAS_JSon_Simple_Messages.AlarmCommand alarmCommand = new ASAS_JSon_Simple_Messages.AlarmCommand();
                                     alarmCommand.Tag = sTag;

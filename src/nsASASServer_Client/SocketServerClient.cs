@@ -263,7 +263,7 @@ namespace nsASASServer_Client
 						// Skicka connected to Alarmus
 						AlarmusSendBufferLength = 0;
 						nsASASServer.TCPHelper.Int32toStringPacket(ref AlarmusSendBuffer, ref AlarmusSendBufferLength, 1);
-						nsASASServer.ASASServer.AlarmusConnection.SendToAlarmus(29440, AlarmusSendBuffer, AlarmusSendBufferLength, true);
+						nsASASServer.ASASServer.AlarmusConnection.SendToAlarmus(nsASASServer_Alarmus.TcpSocketClient.ALARMSOURCE_PACKET_TYPE_STATUS, AlarmusSendBuffer, AlarmusSendBufferLength, true);
 
 						switch(nsASASServer.ASASServer.iClientType)
 						{
@@ -339,7 +339,7 @@ namespace nsASASServer_Client
 				// Skicka disconnected to Alarmus
 				AlarmusSendBufferLength = 0;
 				nsASASServer.TCPHelper.Int32toStringPacket(ref AlarmusSendBuffer, ref AlarmusSendBufferLength, 0);
-				nsASASServer.ASASServer.AlarmusConnection.SendToAlarmus(29440, AlarmusSendBuffer, AlarmusSendBufferLength, true);
+				nsASASServer.ASASServer.AlarmusConnection.SendToAlarmus(nsASASServer_Alarmus.TcpSocketClient.ALARMSOURCE_PACKET_TYPE_STATUS, AlarmusSendBuffer, AlarmusSendBufferLength, true);
 				Thread.Sleep(100);
 			}
 			SocketServer.ThreadIsRunning = false;
