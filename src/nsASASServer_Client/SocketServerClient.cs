@@ -136,7 +136,7 @@ namespace nsASASServer_Client
 		{
 			bool bRetval = false;
 			byte[] bytes;
-			byte[] bytes2;
+			byte[] bEndChar;
 
 			lock(this)
 			{
@@ -161,7 +161,7 @@ namespace nsASASServer_Client
 								break;
 							case (int)nsASASServer.enumProtocolType.SimpleJSon_under_TCP:
 								bytes = Encoding.UTF8.GetBytes(sSendString);
-								bytes2 = new byte[] {0x0C};
+								bEndChar = new byte[] {0x0C};
 								nsASASServer.ASASServer.SysLog.Debug(nsASASServer.enumDebugType.SendData,
 																			SocketServer.Description,
 																			sClientIP,
@@ -174,12 +174,12 @@ namespace nsASASServer_Client
 								nsASASServer.ASASServer.SysLog.Debug(nsASASServer.enumDebugType.SendData,
 																			SocketServer.Description,
 																			sClientIP,
-																			bytes2,
+																			bEndChar,
 																			0,
 																			1,
 																			null,
 																			false);
-								networkStream.Write(bytes2, 0, 1);
+								networkStream.Write(bEndChar, 0, 1);
 								bRetval = true;
 								break;
 						}
