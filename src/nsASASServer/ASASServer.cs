@@ -450,9 +450,9 @@ namespace nsASASServer
             return false;
         }
 
-        public static bool PacketStringToInt32(ref byte[] ReceiveBuffer, ref int iPacketPosition, int iPacketLength, out int iValue, int ulDefault = 0)
+        public static bool PacketStringToInt32(ref byte[] ReceiveBuffer, ref int iPacketPosition, int iPacketLength, out int iValue, int iDefault = 0)
         {
-            iValue = ulDefault;
+            iValue = iDefault;
 
             string sText;
             if (PacketStringToString(ref ReceiveBuffer, ref iPacketPosition, iPacketLength, out sText, ""))
