@@ -45,10 +45,10 @@ namespace nsASASServer
     /// </summary>
     public enum enumJSonAlarmObjectState
     {
-        Normal = 0,
-        ActiveUnacked = 1,
-        ActiveAcked = 2,
-        InactiveUnacked = 3,
-        Disabled = 4
+        Normal = nsASASServer_Alarmus.TcpSocketClient.ALARM_STATUS_NORMAL,
+        ActiveUnacked = nsASASServer_Alarmus.TcpSocketClient.ALARM_STATUS_ACTIVE_UNACKED,
+        ActiveAcked = nsASASServer_Alarmus.TcpSocketClient.ALARM_STATUS_ACTIVE_ACKED,
+        InactiveUnacked = nsASASServer_Alarmus.TcpSocketClient.ALARM_STATUS_INACTIVE_UNACKED,
+        Disabled = nsASASServer_Alarmus.TcpSocketClient.ALARM_STATUS_DISABLED
     }
 }
